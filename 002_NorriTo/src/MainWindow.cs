@@ -278,7 +278,7 @@ namespace NorriTo
                 if (IsDisposed) return;
                 status.Text = state.Message;
                 status.ForeColor = state.Ready ? Color.FromArgb(118, 226, 192) : Color.FromArgb(242, 190, 114);
-                tray.Text = state.Ready ? "DRAVINORMeter USB: bridge ready" : ("DRAVINORMeter USB: " + state.Message.Substring(0, Math.Min(48, state.Message.Length)));
+                tray.Text = state.Ready ? "DRAVINORMeter USB: bridge ready" : ("DRAVINORMeter USB: " + state.Message.Substring(0, Math.Min(44, state.Message.Length)));
                 // Rebuilding the items while the list is open would reset the open drop-down.
                 if (!tablets.DroppedDown) UpdateDevices(state.Devices);
                 // The log is written only when the message changes, so a steady state adds no line
