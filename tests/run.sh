@@ -80,13 +80,16 @@ connection_window() {
     expect "pause not logged" within has "$log" "Automatic connection paused"
 }
 
-setup_wizard() {
-    plug "TAB1 device Tab_S8 com.garlaro.meter.android.free"
-    mono "$wizard" >"$T/out" 2>&1 & local wizard_pid=$!; pids+=($wizard_pid)
+open_wizard() {
+    mono "$wizard" >"$T/out" 2>&1 & wizard_pid=$!; pids+=($wizard_pid)
     # The stand-in rewrites its forwards file at every call: detection has run.
     expect "no window" within window "Meter - USB setup" &&
-    expect "no detection on show" within test -f "$ADB_STUB_DIR/forwards" || return 1
-    sleep 2
+    expect "no detection on show" within test -f "$ADB_STUB_DIR/forwards" && sleep 2
+}
+
+setup_wizard() {
+    plug "TAB1 device Tab_S8 com.garlaro.meter.android.free"
+    open_wizard || return 1
     click 150 402; xdotool key Home Return
     click 630 402
     expect "settings not saved" within has "$S/settings.xml" 'serial="TAB1" edition="free"' &&
@@ -95,10 +98,7 @@ setup_wizard() {
 }
 
 setup_wizard_without_device() {
-    mono "$wizard" >"$T/out" 2>&1 & pids+=($!)
-    expect "no window" within window "Meter - USB setup" &&
-    expect "no detection on show" within test -f "$ADB_STUB_DIR/forwards" || return 1
-    sleep 2
+    open_wizard || return 1
     click 630 402
     sleep 3
     expect "settings saved" [ ! -e "$S/settings.xml" ]
