@@ -55,10 +55,12 @@ check_emulator() {
 connection_window() {
     local log="$S/connection.log" launches="$ADB_STUB_DIR/launches" run="$T/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/run/values.xml"
     plug "TAB1 device Tab_S8 com.garlaro.meter.android.free com.garlaro.meter.android.pro"
-    save 'port="18800" edition="free"'
+    # Saved without an adb path: the one found is saved, so later polls do not reconnect and reopen the app.
+    echo '<connection adb="" port="18800" edition="free" />' > "$S/settings.xml"
     mono "$utility" >"$T/out" 2>&1 & pids+=($!)
     expect "not ready on 18800" within has "$log" "USB bridge ready — TAB1 — PC port 18800" &&
     expect "no forward" has "$ADB_STUB_DIR/forwards" "TAB1 tcp:18800 tcp:18765" &&
+    expect "found adb not saved" within has "$S/settings.xml" "adb=\"$adb\"" && sleep 5 &&
     expect "launches of free: $(count "$launches" android.free/)" [ "$(count "$launches" android.free/)" = 1 ] &&
     expect "no window" window "DRAVINORMeter USB Connection" || return 1
     # Rewritten from outside, with a port above the range and an unknown edition.

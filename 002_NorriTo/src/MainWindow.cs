@@ -253,7 +253,9 @@ namespace NorriTo
                         config = saved;
                         updating = true;
                         adbPath.Text = FindAdb(config.Adb);
-                        config.Adb = adbPath.Text;
+                        // An adb.exe found in place of the saved one is saved, so the next poll
+                        // does not see the file as changed and reconnect again.
+                        if (adbPath.Text.Length > 0 && adbPath.Text != config.Adb) { config.Adb = adbPath.Text; try { config.Save(); } catch { } }
                         edition.SelectedIndex = config.Edition == "free" ? 0 : config.Edition == "meter" ? 1 : 2;
                         port.Value = config.Port;
                         automatic.Checked = config.Automatic;
