@@ -11,9 +11,6 @@ using System.Xml.Linq;
 
 namespace NorriTo
 {
-    /*============================================================
-      Persistent settings
-      ============================================================*/
     sealed class Settings
     {
         public string Adb = "", Serial = "", Edition = "pro";
@@ -42,7 +39,7 @@ namespace NorriTo
             catch { }
             // Unknown editions fall back to "pro". The port is clamped to 1024..65535, so 80
             // becomes 1024 and 70000 becomes 65535.
-            if (new[] { "free", "meter", "pro" }.Contains(set.Edition) == false) set.Edition = "pro";
+            if (!new[] { "free", "meter", "pro" }.Contains(set.Edition)) set.Edition = "pro";
             set.Port = Math.Max(1024, Math.Min(65535, set.Port));
             return set;
         }

@@ -71,12 +71,11 @@ namespace NorriTo
                 EventWaitHandle showEvent = new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\NorriToSetupShow");
                 try
                 {
-                    UsbSetupWizard wizard = new UsbSetupWizard(showEvent, port, false);
-                    Application.Run(wizard);
+                    Application.Run(new UsbSetupWizard(showEvent, port, false));
                 }
                 finally
                 {
-                    if (showEvent != null) { ((IDisposable)showEvent).Dispose(); }
+                    showEvent.Dispose();
                 }
 
                 return 0;
