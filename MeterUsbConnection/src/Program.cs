@@ -72,9 +72,9 @@ namespace NorriTo
             Check(b.Poll(s, fake, false).Ready && fake.Created == 3, "ADB lost mapping");
             fake.Mappings = "OTHER tcp:18765 tcp:18765";
             // A conflicting mapping must leave Created unchanged, so its value is captured first.
-            int counter = fake.Created; Check(!b.Poll(s, fake, false).Ready && fake.Created == counter, "Do not steal another device port");
+            int created = fake.Created; Check(!b.Poll(s, fake, false).Ready && fake.Created == created, "Do not steal another device port");
             fake.Mappings = "TAB1 tcp:18765 tcp:12345";
-            Check(!b.Poll(s, fake, false).Ready && fake.Created == counter, "Do not overwrite unrelated forward");
+            Check(!b.Poll(s, fake, false).Ready && fake.Created == created, "Do not overwrite unrelated forward");
             fake.Mappings = "TAB1 tcp:18765 tcp:18765";
             // Changing the edition allows one more open; the next poll must not open it again.
             s.Edition = "free"; Check(b.Poll(s, fake, false).Ready, "Edition selection"); int opened = fake.Opened;
@@ -92,13 +92,13 @@ namespace NorriTo
         private sealed class Fake : IAdb
         {
             public string Devices = ""; public string Mappings = ""; public bool FailDevices; public bool FailLaunch; public int Created; public int Opened;
-            public Result Run(params string[] a)
+            public Result Run(params string[] args)
             {
-                if (a[0] == "devices") { return new Result(FailDevices ? 1 : 0, Devices); }
-                if (a[0] == "forward") { return new Result(0, Mappings); }
-                // A forward call without "forward" first is treated as creating one: a[1] is taken
-                // as the serial and a[4], a[5] as the port pair.
-                if (a.Contains("forward")) { Created++; Mappings = a[1] + " " + a[4] + " " + a[5]; return new Result(0, ""); }
+                if (args[0] == "devices") { return new Result(FailDevices ? 1 : 0, Devices); }
+                if (args[0] == "forward") { return new Result(0, Mappings); }
+                // A forward call without "forward" first is treated as creating one: args[1] is taken
+                // as the serial and args[4], args[5] as the port pair.
+                if (args.Contains("forward")) { Created++; Mappings = args[1] + " " + args[4] + " " + args[5]; return new Result(0, ""); }
                 // Any other call counts as an app launch; FailLaunch returns an error text with
                 // exit code 0.
                 Opened++; return new Result(0, FailLaunch ? "Error type 3\nError: Activity class does not exist" : "Starting: Intent");

@@ -104,8 +104,8 @@ namespace NorriTo
                 {
                     // Both streams are read before waiting, so a full output pipe cannot stall adb
                     // until the timeout.
-                    Task<string> read1 = p.StandardOutput.ReadToEndAsync();
-                    Task<string> read2 = p.StandardError.ReadToEndAsync();
+                    Task<string> output = p.StandardOutput.ReadToEndAsync();
+                    Task<string> error = p.StandardError.ReadToEndAsync();
                     if (!p.WaitForExit(timeout)) {
                         // The process may already have exited, so a failed Kill is ignored.
                         try { p.Kill(); } catch { }
@@ -113,9 +113,9 @@ namespace NorriTo
                     }
                     // Readers get at most one more second. A stream still unread by then is
                     // reported as empty.
-                    Task.WaitAll(new[] { read1, read2 }, 1000);
-                    return new Result(p.ExitCode, (read1.IsCompleted ? read1.Result : "") + "\n" +
-                                                  (read2.IsCompleted ? read2.Result : ""));
+                    Task.WaitAll(new[] { output, error }, 1000);
+                    return new Result(p.ExitCode, (output.IsCompleted ? output.Result : "") + "\n" +
+                                                  (error.IsCompleted ? error.Result : ""));
                 }
             }
             catch (Exception e) { return new Result(-1, e.Message); }
@@ -171,7 +171,7 @@ namespace NorriTo
             return list;
         }
 
-        public ConnectionState Poll(Settings c, IAdb adb, bool allowEmulator = false)
+        public ConnectionState Poll(Settings settings, IAdb adb, bool allowEmulator = false)
         {
             ConnectionState st = new ConnectionState();
             // Every early return below clears lastOpened, so the first successful poll after a
@@ -184,7 +184,7 @@ namespace NorriTo
                 return st;
             }
             st.Devices = Parse(devices.Text, allowEmulator);
-            if (!c.Automatic)
+            if (!settings.Automatic)
             {
                 lastOpened = "";
                 st.Message = "Automatic connection paused";
@@ -193,7 +193,7 @@ namespace NorriTo
             Device chosen = null;
             // A saved serial takes priority. If that tablet is absent, no other attached tablet is
             // picked in its place.
-            if (c.Serial.Length > 0) chosen = st.Devices.FirstOrDefault(d => d.Serial == c.Serial);
+            if (settings.Serial.Length > 0) chosen = st.Devices.FirstOrDefault(d => d.Serial == settings.Serial);
             else if (st.Devices.Count == 1) chosen = st.Devices[0];
             else if (st.Devices.Count > 1)
             {
@@ -204,7 +204,7 @@ namespace NorriTo
             if (chosen == null)
             {
                 lastOpened = "";
-                st.Message = "No USB tablet detected" + (c.Serial.Length > 0 ? " (" + c.Serial + ")" : "")
+                st.Message = "No USB tablet detected" + (settings.Serial.Length > 0 ? " (" + settings.Serial + ")" : "")
                       + ". Check data cable, USB debugging and Windows driver.";
                 return st;
             }
@@ -217,21 +217,21 @@ namespace NorriTo
                 return st;
             }
 
-            Result lists = adb.Run("forward", "--list");
-            if (lists.Code != 0) { lastOpened = ""; st.Message = "Cannot inspect USB bridge: " + lists.Text.Trim(); return st; }
-            string local = "tcp:" + c.Port;
+            Result forwards = adb.Run("forward", "--list");
+            if (forwards.Code != 0) { lastOpened = ""; st.Message = "Cannot inspect USB bridge: " + forwards.Text.Trim(); return st; }
+            string local = "tcp:" + settings.Port;
             bool exact = false;
-            foreach (string one in lists.Text.Split('\n'))
+            foreach (string line in forwards.Text.Split('\n'))
             {
-                string[] parts = Regex.Split(one.Trim(), @"\s+");
+                string[] parts = Regex.Split(line.Trim(), @"\s+");
                 // Each forward line reads "serial local remote". A forward already on our PC port
                 // counts as ours only if it points at the chosen tablet's tcp:18765.
                 if (parts.Length < 3 || parts[1] != local) continue;
-                // The tablet side is always tcp:18765. Only the PC side follows c.Port.
+                // The tablet side is always tcp:18765. Only the PC side follows settings.Port.
                 if (parts[0] != chosen.Serial || parts[2] != "tcp:18765")
                 {
                     lastOpened = "";
-                    st.Message = "PC port " + c.Port + " is already assigned to another connection. Choose another port here and in Meter VST3.";
+                    st.Message = "PC port " + settings.Port + " is already assigned to another connection. Choose another port here and in Meter VST3.";
                     return st;
                 }
                 exact = true;
@@ -247,11 +247,11 @@ namespace NorriTo
 
             // Meter is launched once per serial, port and package. Changing any of the three, or
             // any failed poll, causes a fresh launch.
-            string launchKey = chosen.Serial + "/" + c.Port + "/" + c.Package;
-            if (c.OpenMeter && launchKey != lastOpened)
+            string launchKey = chosen.Serial + "/" + settings.Port + "/" + settings.Package;
+            if (settings.OpenMeter && launchKey != lastOpened)
             {
                 Result open = adb.Run("-s", chosen.Serial, "shell", "am", "start",
-                    "--activity-single-top", "-n", c.Package + "/com.garlaro.meter.android.MainActivity",
+                    "--activity-single-top", "-n", settings.Package + "/com.garlaro.meter.android.MainActivity",
                     "--ez", "meter_usb_listen", "true");
                 // am start can exit with 0 and still print an Error or Exception line, so its
                 // output is checked as well.
@@ -265,8 +265,8 @@ namespace NorriTo
                 lastOpened = launchKey;
             }
             st.Ready = true;
-            st.Message = "USB bridge ready — " + chosen.Serial + " — PC port " + c.Port
-                         + (c.OpenMeter ? "\r\nMeter opened. Enable Tablet USB sender in the main VST3." : "\r\nSelect Listen for PC in Android Meter.");
+            st.Message = "USB bridge ready — " + chosen.Serial + " — PC port " + settings.Port
+                         + (settings.OpenMeter ? "\r\nMeter opened. Enable Tablet USB sender in the main VST3." : "\r\nSelect Listen for PC in Android Meter.");
             return st;
         }
     }

@@ -5,7 +5,7 @@ internal static class Program {
   if(args.Length==2&&args[0]=="--self-test") try{Tests.Run();System.IO.File.WriteAllText(args[1],"PASS: discovery, authorisation, reconnect, missing mapping, conflicts, app selection, pause, launch failure and USB-only filtering");return 0;}catch(Exception ex){System.IO.File.WriteAllText(args[1],"FAIL: "+ex);return 1;}
   // The port argument must be numeric, or int.Parse throws. The exit code is 0 only when the state
   // is Ready.
-  if(args.Length==5&&args[0]=="--check-emulator"){Settings s=new Settings{Adb=args[1],Serial=args[2],Port=int.Parse(args[3])};ConnectionState e=new Bridge().Poll(s,new AdbProcess(s.Adb,6000),true);System.IO.File.WriteAllText(args[4],e.Message);return e.Ready?0:1;}
+  if(args.Length==5&&args[0]=="--check-emulator"){Settings s=new Settings{Adb=args[1],Serial=args[2],Port=int.Parse(args[3])};ConnectionState state=new Bridge().Poll(s,new AdbProcess(s.Adb,6000),true);System.IO.File.WriteAllText(args[4],state.Message);return state.Ready?0:1;}
   // The named mutex allows one instance per Windows session and stays held until the window
   // closes. A second launch with --tray exits quietly, which is how the wizard can start the tray
   // app without a message box appearing.
@@ -17,23 +17,23 @@ static class Tests{static void Check(bool value,string message){if(!value)throw 
  /// records arguments 1, 4 and 5 as "serial local remote". Everything else counts as a launch. A
  /// failed launch still returns exit code 0, so the failure must be detected from the output text.
  /// </summary>
- sealed class Fake:IAdb{public bool FailDevices;public bool FailLaunch;public string Devices="";public string Mappings="";public int Created,Opened;public Result Run(params string[] a){if(a[0]=="devices")return new Result(FailDevices?1:0,Devices);if(a[0]=="forward")return new Result(0,Mappings);if(Array.Exists(a,x=>x=="forward")){Created++;Mappings=a[1]+" "+a[4]+" "+a[5];return new Result(0,"");}Opened++;return new Result(0,FailLaunch?"Error type 3\nError: Activity class does not exist":"Starting: Intent");}}
+ sealed class Fake:IAdb{public bool FailDevices;public bool FailLaunch;public string Devices="";public string Mappings="";public int Created,Opened;public Result Run(params string[] args){if(args[0]=="devices")return new Result(FailDevices?1:0,Devices);if(args[0]=="forward")return new Result(0,Mappings);if(Array.Exists(args,x=>x=="forward")){Created++;Mappings=args[1]+" "+args[4]+" "+args[5];return new Result(0,"");}Opened++;return new Result(0,FailLaunch?"Error type 3\nError: Activity class does not exist":"Starting: Intent");}}
  /// <summary>
  /// All checks share one Bridge and one Fake, so each step depends on the state left by the steps
  /// before it. Reordering them changes what is being tested.
  /// </summary>
- public static void Run(){Settings s=new Settings();Fake a=new Fake();Bridge b=new Bridge();
-  Check(!b.Poll(s,a,false).Ready&&a.Created==0,"No device");a.Devices="TAB1 unauthorized usb:1 model:Galaxy_Tab_S8";Check(b.Poll(s,a,false).Message.Contains("Allow USB")&&a.Created==0,"Authorisation");
-  a.Devices="TAB1 device usb:1 model:Galaxy_Tab_S8";Check(b.Poll(s,a,false).Ready&&a.Created==1&&a.Opened==1,"Initial connect");Check(b.Poll(s,a,false).Ready&&a.Created==1&&a.Opened==1,"No repeated opening");
-  a.Devices="";a.Mappings="";Check(!b.Poll(s,a,false).Ready,"Unplug");a.Devices="TAB1 device usb:1";Check(b.Poll(s,a,false).Ready&&a.Created==2&&a.Opened==2,"Replug");
+ public static void Run(){Settings s=new Settings();Fake fake=new Fake();Bridge b=new Bridge();
+  Check(!b.Poll(s,fake,false).Ready&&fake.Created==0,"No device");fake.Devices="TAB1 unauthorized usb:1 model:Galaxy_Tab_S8";Check(b.Poll(s,fake,false).Message.Contains("Allow USB")&&fake.Created==0,"Authorisation");
+  fake.Devices="TAB1 device usb:1 model:Galaxy_Tab_S8";Check(b.Poll(s,fake,false).Ready&&fake.Created==1&&fake.Opened==1,"Initial connect");Check(b.Poll(s,fake,false).Ready&&fake.Created==1&&fake.Opened==1,"No repeated opening");
+  fake.Devices="";fake.Mappings="";Check(!b.Poll(s,fake,false).Ready,"Unplug");fake.Devices="TAB1 device usb:1";Check(b.Poll(s,fake,false).Ready&&fake.Created==2&&fake.Opened==2,"Replug");
   // A mapping on the same local port owned by another serial, or by this serial but with a
   // different remote port, leaves the bridge not ready. In both cases no new forward is created.
-  a.Mappings="";Check(b.Poll(s,a,false).Ready&&a.Created==3,"ADB lost mapping");a.Mappings="OTHER tcp:18765 tcp:18765";int created=a.Created;Check(!b.Poll(s,a,false).Ready&&a.Created==created,"Do not steal another device port");a.Mappings="TAB1 tcp:18765 tcp:12345";Check(!b.Poll(s,a,false).Ready&&a.Created==created,"Do not overwrite unrelated forward");a.Mappings="TAB1 tcp:18765 tcp:18765";
-  s.Edition="free";Check(b.Poll(s,a,false).Ready,"Edition selection");var opened=a.Opened;b.Poll(s,a,false);Check(a.Opened==opened,"Open once per edition");
-  s.Automatic=false;Check(!b.Poll(s,a,false).Ready&&a.Opened==opened,"Paused");s.Automatic=true;a.FailDevices=true;Check(!b.Poll(s,a,false).Ready,"ADB failure");a.FailDevices=false;a.FailLaunch=true;Check(!b.Poll(s,a,false).Ready,"Missing APK reported even when am returns zero");a.FailLaunch=false;Check(b.Poll(s,a,false).Ready,"Recovery");
+  fake.Mappings="";Check(b.Poll(s,fake,false).Ready&&fake.Created==3,"ADB lost mapping");fake.Mappings="OTHER tcp:18765 tcp:18765";int created=fake.Created;Check(!b.Poll(s,fake,false).Ready&&fake.Created==created,"Do not steal another device port");fake.Mappings="TAB1 tcp:18765 tcp:12345";Check(!b.Poll(s,fake,false).Ready&&fake.Created==created,"Do not overwrite unrelated forward");fake.Mappings="TAB1 tcp:18765 tcp:18765";
+  s.Edition="free";Check(b.Poll(s,fake,false).Ready,"Edition selection");var opened=fake.Opened;b.Poll(s,fake,false);Check(fake.Opened==opened,"Open once per edition");
+  s.Automatic=false;Check(!b.Poll(s,fake,false).Ready&&fake.Opened==opened,"Paused");s.Automatic=true;fake.FailDevices=true;Check(!b.Poll(s,fake,false).Ready,"ADB failure");fake.FailDevices=false;fake.FailLaunch=true;Check(!b.Poll(s,fake,false).Ready,"Missing APK reported even when am returns zero");fake.FailLaunch=false;Check(b.Poll(s,fake,false).Ready,"Recovery");
   // With two devices and no saved serial, nothing is chosen. The emulator entry and the host:port
   // entry are dropped, so only TAB1 counts.
-  a.Devices="TAB1 device usb:1\nTAB2 device usb:2";Check(!b.Poll(s,a,false).Ready,"Multiple devices need selection");s.Serial="TAB2";s.Port=18766;Check(b.Poll(s,a,false).Ready,"Explicit tablet and alternate port");Check(Bridge.Parse("emulator-5554 device\n192.168.1.2:5555 device\nTAB1 device",false).Count==1,"USB-only filtering");}}
+  fake.Devices="TAB1 device usb:1\nTAB2 device usb:2";Check(!b.Poll(s,fake,false).Ready,"Multiple devices need selection");s.Serial="TAB2";s.Port=18766;Check(b.Poll(s,fake,false).Ready,"Explicit tablet and alternate port");Check(Bridge.Parse("emulator-5554 device\n192.168.1.2:5555 device\nTAB1 device",false).Count==1,"USB-only filtering");}}
 sealed class UsbSetupWizard:System.Windows.Forms.Form{readonly Settings settings;readonly System.Windows.Forms.ComboBox devices,edition;readonly System.Windows.Forms.Label status;readonly System.Windows.Forms.Button check,connect;readonly System.Windows.Forms.Timer requests;readonly System.Threading.EventWaitHandle showRequest;Device[] detected=new Device[0];bool busy;
  /// <summary>
  /// A port outside 1024–65535 is ignored and the loaded setting is kept.
